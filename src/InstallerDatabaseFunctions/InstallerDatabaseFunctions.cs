@@ -1302,6 +1302,38 @@ namespace InstallerDatabaseFunctions
         // path
         public static void CopyPreviousAMERegistry()
         {
+            RegistryKey HKLM32 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32);
+            RegistryKey HKLM64 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+
+            // We may have to try  multiple paths, search for 64, then 32 path - as we don't know what we are installed upon,
+            // or some thing installer provided to say - so loop through the two options...
+            List<RegistryKey> regKeys64And32 = new List<RegistryKey> { HKLM64, HKLM32 };
+
+            // The same order and rules as the Agent and Automate registry copies: the 64-bit view
+            // first, then the 32-bit view.
+            foreach ( RegistryKey theKey in regKeys64And32)
+            {
+                // Add both a 32 and 64 bit path to the list of possible locations
+                string PathToCheckForPrevious = @"SOFTWARE\AutoMate";
+                string CurrentAmSubKey = PathToCheckForPrevious + @"\Automate Enterprise 2022";
+                string PreviousAmSubKey = PathToCheckForPrevious + @"\Automate Enterprise 11";
+
+                // The one we are installing on top of...
+                RegistryKey OldKey = theKey.OpenSubKey(PreviousAmSubKey);
+
+                RegistryKey CheckNewExistState = theKey.OpenSubKey(CurrentAmSubKey);
+
+                // If this is the first install for 2022
+                if ( CheckNewExistState == null )
+                {
+                    if (OldKey != null)
+                    {
+                        CopyPreviousRegistry(PreviousAmSubKey, CurrentAmSubKey, theKey);
+                        string Message = ("Copied existing Automate Enterprise 11 registry values for use in Automate Enterprise 2022.");
+                        SafelyWriteToEventlog(SOURCENAME, Message, EventLogEntryType.Information);
+                    }
+                }
+            }
         }
 
         // Called by the installer to copy Agent registry values into the 2022
