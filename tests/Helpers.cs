@@ -12,9 +12,11 @@ using Xunit;
 static class Helpers
 {
     // Calls a job that opens a dialog; the first form that shows is handed to answer, which must
-    // close it. A WinForms timer on this thread finds it inside the dialog's own message loop.
+    // close it. A WinForms timer on this thread finds it inside the dialog's own message loop. A
+    // failing answer closes the form and fails the test once the job has returned.
     public static void Answer(Action job, Action<Form> answer)
     {
+        Exception failure = null;
         using (var timer = new Timer { Interval = 100 })
         {
             timer.Tick += delegate
@@ -23,11 +25,14 @@ static class Helpers
                 if (form == null)
                     return;
                 timer.Stop();
-                answer(form);
+                try { answer(form); }
+                catch (Exception error) { failure = error; form.Close(); }
             };
             timer.Start();
             job();
         }
+        if (failure != null)
+            throw failure;
     }
 
     // Calls a job that shows one message box, closes it, and returns its text and icon.
