@@ -1296,6 +1296,9 @@ namespace InstallerDatabaseFunctions
             // Copy child keys recusively 
             for (int i = 0; i < SubKeyNames.Length; i++)
                 CopyPreviousRegistry(OldRegistryPath + "\\" + SubKeyNames[i], NewRegistryPath + "\\" + SubKeyNames[i], BaseKey);
+
+            OldKey.Close();
+            NewKey.Close();
         }
 
         // Called bu the installer to copy Aoutmate registry values into the 2022
@@ -1333,6 +1336,11 @@ namespace InstallerDatabaseFunctions
                         SafelyWriteToEventlog(SOURCENAME, Message, EventLogEntryType.Information);
                     }
                 }
+
+                if (OldKey != null)
+                    OldKey.Close();
+                if (CheckNewExistState != null)
+                    CheckNewExistState.Close();
             }
         }
 
@@ -1380,6 +1388,11 @@ namespace InstallerDatabaseFunctions
                 {
                     string Message = String.Format("[{0}] Registry key already exists", CurrentAmSubKey);
                 }
+
+                if (OldKey != null)
+                    OldKey.Close();
+                if (CheckNewExistState != null)
+                    CheckNewExistState.Close();
             }
         }
 
@@ -1427,6 +1440,11 @@ namespace InstallerDatabaseFunctions
                 {
                     string Message = String.Format("[{0}] Registry key already exists", CurrentAmSubKey);
                 }
+
+                if (OldKey != null)
+                    OldKey.Close();
+                if (CheckNewExistState != null)
+                    CheckNewExistState.Close();
             }
         }
 

@@ -31,10 +31,12 @@ namespace InstallerSupport
                     Debug.WriteLine("Registering interfaces for " + QuotedTypeLibrary);
                     RegTlibProcess.Start();
                     // Waiting for each tool run to exit keeps registrations strictly one at a
-                    // time; the tool's exit code is never read, so a failed registration still
-                    // logs as registered.
+                    // time; a non-zero exit code means the registration failed.
                     RegTlibProcess.WaitForExit();
-                    Debug.WriteLine("Interfaces for " + QuotedTypeLibrary + " registered.");
+                    if (RegTlibProcess.ExitCode == 0)
+                        Debug.WriteLine("Interfaces for " + QuotedTypeLibrary + " registered.");
+                    else
+                        Debug.WriteLine("Interfaces for " + QuotedTypeLibrary + " could not be registered: exit code " + RegTlibProcess.ExitCode);
                 }
                 catch (Exception Ex)
                 {
@@ -42,6 +44,8 @@ namespace InstallerSupport
                     // the next one.
                     Debug.WriteLine("Interfaces for " + QuotedTypeLibrary + " could not be registered: " + Ex.Message);
                 }
+
+                RegTlibProcess.Dispose();
             }
         }
 
