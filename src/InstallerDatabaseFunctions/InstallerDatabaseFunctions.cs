@@ -665,9 +665,9 @@ namespace InstallerDatabaseFunctions
             {
                 string OriginalText = File.ReadAllText(FilePathAndName);
                 String ElementStart = String.Format("<{0}>", ElementName);
-                String ELementEnd = String.Format("</{0}>", ElementName);
+                String ElementEnd = String.Format("</{0}>", ElementName);
                 Int32 StartIndex = OriginalText.IndexOf(ElementStart);
-                Int32 EndIndex = OriginalText.IndexOf(ELementEnd);
+                Int32 EndIndex = OriginalText.IndexOf(ElementEnd);
 
                 if (StartIndex > -1 && EndIndex > -1)
                 {
@@ -676,8 +676,8 @@ namespace InstallerDatabaseFunctions
                     // example, in "<a>xy</a>" the start tag is at 0 with length 3, the end tag is
                     // at 5, and the value is the 2 characters "xy". The match is plain text, so
                     // attributes or nested tags of the same name are not handled.
-                    int Ilength = EndIndex - ResultStartIndex;
-                    Result = OriginalText.Substring(ResultStartIndex, Ilength);
+                    int ResultLength = EndIndex - ResultStartIndex;
+                    Result = OriginalText.Substring(ResultStartIndex, ResultLength);
 
                 }
             }
