@@ -879,7 +879,7 @@ namespace InstallerDatabaseFunctions
                         return Result;
                 }
 
-                String theGUIDFolderName = String.Empty;
+                String theLatestLogFolderName = String.Empty;
                 Int64 HighestFolderNumberFound = 0;
 
                 String[] folders = Directory.GetDirectories(theResourceFolderToSearch);
@@ -898,11 +898,11 @@ namespace InstallerDatabaseFunctions
                         Int64 thisFolderNumber = Convert.ToInt64( folderName.Replace("_", ""));
 
                         // The strictly highest number wins. If no folder parses to a value above
-                        // 0, theGUIDFolderName stays empty and no report is opened.
+                        // 0, theLatestLogFolderName stays empty and no report is opened.
                         if ( thisFolderNumber > HighestFolderNumberFound )
                         {
                             HighestFolderNumberFound = thisFolderNumber;
-                            theGUIDFolderName = folderName;
+                            theLatestLogFolderName = folderName;
                         }
                     }
                     catch (Exception)
@@ -911,10 +911,10 @@ namespace InstallerDatabaseFunctions
                     }
                 }
 
-                if (!String.IsNullOrEmpty(theGUIDFolderName))
+                if (!String.IsNullOrEmpty(theLatestLogFolderName))
                 {
                     // Load the found docs
-                    theResourceFolderToSearch = theResourceFolderToSearch + "\\" + theGUIDFolderName;
+                    theResourceFolderToSearch = theResourceFolderToSearch + "\\" + theLatestLogFolderName;
                     String theErrorMessageFile = Path.Combine(theResourceFolderToSearch, "SystemConfigurationCheck_Report.htm");
 
                     // Opens, reads, and closes the file...
@@ -1109,10 +1109,10 @@ namespace InstallerDatabaseFunctions
                     // changing its contents. The wildcard applies it to every copied .xml file in
                     // the new folder.
                     theProcessInfo.Arguments = String.Format(@"/C copy /b /y ""{0}"" +,, ""{0}"" ", AMEPathCurrent + @"\*.xml");
-                    Process theJoinFiles = new Process();
-                    theJoinFiles.StartInfo = theProcessInfo;
-                    theJoinFiles.Start();
-                    theJoinFiles.WaitForExit();
+                    Process theTouchFiles = new Process();
+                    theTouchFiles.StartInfo = theProcessInfo;
+                    theTouchFiles.Start();
+                    theTouchFiles.WaitForExit();
                 }
                 catch ( Exception ex)
                 {
