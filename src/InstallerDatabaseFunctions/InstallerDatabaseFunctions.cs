@@ -251,7 +251,6 @@ namespace InstallerDatabaseFunctions
         /// </summary>
         public static Int32 TestDataStoreConnectionVariant(String DatastoreTypeString, String CurrentConnectionString)
         {
-            Int32 r = -1;
             Int32 CurrentDataStoreType = -1;
 
             // The names are matched exactly and case-sensitively. Any other string leaves the type
@@ -266,9 +265,7 @@ namespace InstallerDatabaseFunctions
             else if (DatastoreTypeString == "OleDb")
                 CurrentDataStoreType = 0;
 
-            r = InstallerDatabaseFunctions.TestDataStoreConnection(CurrentDataStoreType, CurrentConnectionString);
-
-            return r;
+            return InstallerDatabaseFunctions.TestDataStoreConnection(CurrentDataStoreType, CurrentConnectionString);
         }
 
 
@@ -1273,8 +1270,6 @@ namespace InstallerDatabaseFunctions
             // CreateSubKey opens the key if it already exists, so values already there are
             // overwritten by the copied ones.
             RegistryKey NewKey = BaseKey.CreateSubKey(NewRegistryPath);
-
-            string info = string.Format("Registry key [{0}] created", NewKey.Name);
 
             // OpenSubKey returns null for a missing path, and GetValueNames would then throw.
             // Callers check that the old key exists before the first call.
